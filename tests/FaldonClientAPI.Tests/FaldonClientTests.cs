@@ -9,7 +9,7 @@ namespace FaldonClientAPI.Tests
 {
     /*
      * Every test plays its own faldon-game.txt through the stand-in from stubs/. The current folder
-     * belongs to the whole process, so all tests stay in this one class, which xunit runs in order.
+     * belongs to the whole process, so all tests stay in this one class, whose tests xunit runs one at a time.
      */
     public class FaldonClientTests : IDisposable
     {
