@@ -88,10 +88,10 @@ namespace FaldonClientAPI
             public string Sender { get; private set; }
             public FaldonPlayerFlags SenderFlags { get; private set; }
             /// <summary>
-            /// Tests the same bit as FaldonPlayerFlags.Self, so the result is true whatever other
-            /// flags are set.
+            /// Tests the FaldonPlayerFlags.Self bit alone, so the result is true whatever other flags
+            /// are set.
             /// </summary>
-            public bool SenderIsSelf { get { return 0 != (0x100 & (int)SenderFlags); } }
+            public bool SenderIsSelf { get { return 0 != (FaldonPlayerFlags.Self & SenderFlags); } }
 
         };
 
