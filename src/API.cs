@@ -11,7 +11,7 @@ namespace FaldonClientAPI
 
     #region Enums
 
-    public enum FaldonChatType : int { Yell = (int)'Y', Broadcast = (int)'B', Whisper = (int)'W', Tell = (int)'T', Guild = (int)'G', Ally = (int)'A', Say = (int)'S' };
+    public enum FaldonChatType : int { Yell = 'Y', Broadcast = 'B', Whisper = 'W', Tell = 'T', Guild = 'G', Ally = 'A', Say = 'S' };
 
     /// <summary>
     /// Values must match the codes returned by fc_event_type; any code not listed here still yields
