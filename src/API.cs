@@ -53,9 +53,8 @@ namespace FaldonClientAPI
             /// </summary>
             internal unsafe FaldonConnectEvent(NativeMethods.fc_event* fe) : base(fe)
             {
-                int err = NativeMethods.fc_event_connect_error(fe);
                 // Any nonzero error code counts as a failure; the code itself is not kept.
-                Failed = err != 0;
+                Failed = NativeMethods.fc_event_connect_error(fe) != 0;
             }
 
             internal override string DetailedDescription
