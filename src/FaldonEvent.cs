@@ -16,7 +16,7 @@ namespace FaldonClientAPI
         {
             string desc = DetailedDescription;
             return string.Format((desc != "") ? "{0} event: {1}" : "{0} event",
-                EventType, DetailedDescription);
+                EventType, desc);
         }
 
         /// <summary>
